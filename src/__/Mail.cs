@@ -224,7 +224,7 @@ Left Join System_Users U with (nolock) On A.CreateUserID=U.UserID
 ");
             tSql.Append(@"IF EXISTS(SELECT 1 FROM System_TimeMessage with (nolock) WHERE ToUserID=@UserID AND TypeID='100522' AND IsRead=0 AND WorkID=CONVERT(VARCHAR(50),@ID)) 
 Begin 
- UPDATE System_TimeMessage WITH(ROWLOCK) SET IsRead=1,IsWake=1,Reamrk='浏览邮件后取消提醒', 
+ UPDATE System_TimeMessage WITH(ROWLOCK) SET IsRead=1,IsWake=1,Remark='浏览邮件后取消提醒', 
  ReadDateTime=(Case When ReadDateTime Is Null Then getDate() Else ReadDateTime End) 
  WHERE ToUserID=@UserID AND TypeID='100522' AND IsRead=0 AND WorkID=CONVERT(VARCHAR(50),@ID) 
 END 

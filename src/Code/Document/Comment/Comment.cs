@@ -55,7 +55,7 @@ namespace AdministrationLib.Document
             Parameters.addParameter("@Content", Content);
             Parameters.addParameter("@CreateUserID", HttpContext.Current.Session["UserID"].ToString());  //发文者
             Parameters.addParameter("@CreateDate", System.DateTime.Now.ToString());
-            return submit(OperatorType.insert, LoggerType.insert);
+            return submit(OperatorType.Insert, LoggerType.Insert);
         }
         public ReturnCode addReply(string TableName, long CID, long CommentID, string Content, out long ReplyID)
         {
@@ -88,26 +88,26 @@ namespace AdministrationLib.Document
         public int Delete(long ID)
         {
             Parameters.addConditions("AND", "Id=" + ID.ToString());
-            return submit(OperatorType.delete, LoggerType.insert);
+            return submit(OperatorType.Delete, LoggerType.Insert);
         }
         public int AppDelete(long ID, long DocumentID, long UserID)
         {
             Parameters.addConditions("AND", "Id=" + ID.ToString());
             Parameters.addConditions("AND", "CId=" + DocumentID.ToString());
             Parameters.addConditions("AND", "CreateUserId=" +UserID.ToString());
-            return submit(OperatorType.delete, LoggerType.insert);
+            return submit(OperatorType.Delete, LoggerType.Insert);
         }
         public int Delete1(long CID)
         {
             Parameters.addConditions("AND", "CID=" + CID);
-            return submit(OperatorType.delete);
+            return submit(OperatorType.Delete);
         }
         //修改
         public int Update(long ID, string Content)
         {
             Parameters.addParameter("@Content", Content);
             Parameters.addConditions("AND", "ID=" + ID.ToString());
-            return submit(OperatorType.update, LoggerType.insert);
+            return submit(OperatorType.Update, LoggerType.Insert);
         }
         public int Update(long ID, string Content, string UserID)
         {
@@ -115,7 +115,7 @@ namespace AdministrationLib.Document
             Parameters.addParameter("@CreateUserID", HttpContext.Current.Session["UserID"].ToString());  //发文者
             Parameters.addParameter("@CreateDate", System.DateTime.Now.ToString());
             Parameters.addConditions("AND", "ID=" + ID.ToString());
-            return submit(OperatorType.update, LoggerType.insert);
+            return submit(OperatorType.Update, LoggerType.Insert);
         }
     }
 }
