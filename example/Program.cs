@@ -45,7 +45,7 @@ Insert Into System_Users(UserName,Account,DepartmentID,UserStatus) Values ('李�
             doc.Add("SendDate", DateTime.Now.ToString("yyyy-MM-dd"));
             long docId;
             ReturnCode sent = new AdministrationLib.Document.Document().Send(doc, "2", "", "", "", out docId);
-            Console.WriteLine("张三 Document.Send: ID {0}, Code {1} {2}", docId, sent.Code, sent.Message);
+            Console.WriteLine("张三 Document.Send: ID {0}, Code {1}", docId, sent.Code);
 
             SignIn(2);
             Hashtable page = new Hashtable();

@@ -121,7 +121,7 @@ namespace SqlServerStandIn
             }
         }
 
-        private string Range(int first, int last)
+        internal string Range(int first, int last)
         {
             StringBuilder sb = new StringBuilder();
             for (int i = first; i <= last; )

@@ -196,7 +196,7 @@ namespace SqlServerStandIn
             else if (s is IfStatement)
             {
                 IfStatement i = (IfStatement)s;
-                if (Test(i.Predicate))
+                if (Test(i))
                     Exec(i.ThenStatement);
                 else if (i.ElseStatement != null)
                     Exec(i.ElseStatement);
@@ -204,7 +204,7 @@ namespace SqlServerStandIn
             else if (s is WhileStatement)
             {
                 WhileStatement w = (WhileStatement)s;
-                while (Test(w.Predicate))
+                while (Test(w))
                     Exec(w.Statement);
             }
             else if (s is BeginEndBlockStatement)
@@ -293,10 +293,14 @@ namespace SqlServerStandIn
             return value is DBNull ? null : value;
         }
 
-        private bool Test(BooleanExpression e)
+        /// <summary>
+        /// IF、WHILE 的条件 (自关键字之后：EXISTS 不在其片段之内)
+        /// </summary>
+        private bool Test(TSqlStatement s)
         {
+            BooleanExpression e = s is IfStatement ? ((IfStatement)s).Predicate : ((WhileStatement)s).Predicate;
             Rewriter rw = new Rewriter(e, scope);
-            return Convert.ToInt64(Query("SELECT CASE WHEN " + rw.Sql(e) + " THEN 1 ELSE 0 END", rw).Rows[0][0]) == 1;
+            return Convert.ToInt64(Query("SELECT CASE WHEN " + rw.Range(s.FirstTokenIndex + 1, e.LastTokenIndex) + " THEN 1 ELSE 0 END", rw).Rows[0][0]) == 1;
         }
 
         private void CreateProcedure(CreateProcedureStatement p)
