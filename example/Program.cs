@@ -23,9 +23,9 @@ namespace Example
                 ReturnCode rc = DataSource.Execute(File.ReadAllText(Path.Combine(dir, "Database", file)), null);
                 Console.WriteLine("{0}: {1}", file, rc.Message ?? "ok");
             }
-            DataSource.Execute(@"Insert Into System_Department(DepartmentName,AncestorName) Values ('办公室','总部/办公室')
-Insert Into System_Users(UserName,Account,DepartmentID,UserStatus) Values ('张三','zhangsan',1,1)
-Insert Into System_Users(UserName,Account,DepartmentID,UserStatus) Values ('李四','lisi',1,1)", null);
+            DataSource.Execute(@"Insert Into System_Department(DepartmentID,DepartmentName,AncestorName) Values (1,'办公室','总部/办公室')
+Insert Into System_Users(UserID,UserName,Account,DepartmentID,UserStatus) Values (1,'张三','zhangsan',1,1)
+Insert Into System_Users(UserID,UserName,Account,DepartmentID,UserStatus) Values (2,'李四','lisi',1,1)", null);
 
             SignIn(1);
             Hashtable mail = new Hashtable();

@@ -133,7 +133,8 @@ CREATE TABLE WEB_ResourceKind (
 GO
 -- 系统
 CREATE TABLE System_Users (
-    UserID bigint IDENTITY(1,1) PRIMARY KEY,
+    ID bigint IDENTITY(1,1) PRIMARY KEY,
+    UserID bigint,
     UserName nvarchar(100),
     Account varchar(100),
     MobilePhone varchar(50),
@@ -151,7 +152,8 @@ CREATE TABLE System_Users (
 )
 GO
 CREATE TABLE System_Department (
-    DepartmentID bigint IDENTITY(1,1) PRIMARY KEY,
+    ID bigint IDENTITY(1,1) PRIMARY KEY,
+    DepartmentID bigint,
     DepartmentName nvarchar(200),
     AncestorName nvarchar(1000),
     OrderStr varchar(200)

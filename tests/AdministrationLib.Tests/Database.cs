@@ -25,13 +25,13 @@ namespace AdministrationLib.Tests
             File.Delete(Path.Combine(dir, "Tests.db"));
             Execute(File.ReadAllText(Path.Combine(dir, "Database", "Schema.sql")));
             Execute(File.ReadAllText(Path.Combine(dir, "Database", "Procedures.sql")));
-            Execute(@"Insert Into System_Department(DepartmentName,AncestorName,OrderStr) Values ('办公室','总部/办公室','01')
-Insert Into System_Department(DepartmentName,AncestorName,OrderStr) Values ('财务部','总部/财务部','02')
-Insert Into System_Users(UserName,Account,DepartmentID,UserStatus,Post) Values ('张三','zhangsan',1,1,'7')
-Insert Into System_Users(UserName,Account,DepartmentID,UserStatus) Values ('李四','lisi',1,1)
-Insert Into System_Users(UserName,Account,DepartmentID,UserStatus) Values ('王五','wangwu',2,1)
-Insert Into System_Users(UserName,Account,DepartmentID,UserStatus) Values ('赵六','zhaoliu',2,0)
-Insert Into System_Users(UserName,Account,DepartmentID,UserStatus) Values ('钱七','',2,1)
+            Execute(@"Insert Into System_Department(DepartmentID,DepartmentName,AncestorName,OrderStr) Values (1,'办公室','总部/办公室','01')
+Insert Into System_Department(DepartmentID,DepartmentName,AncestorName,OrderStr) Values (2,'财务部','总部/财务部','02')
+Insert Into System_Users(UserID,UserName,Account,DepartmentID,UserStatus,Post) Values (1,'张三','zhangsan',1,1,'7')
+Insert Into System_Users(UserID,UserName,Account,DepartmentID,UserStatus) Values (2,'李四','lisi',1,1)
+Insert Into System_Users(UserID,UserName,Account,DepartmentID,UserStatus) Values (3,'王五','wangwu',2,1)
+Insert Into System_Users(UserID,UserName,Account,DepartmentID,UserStatus) Values (4,'赵六','zhaoliu',2,0)
+Insert Into System_Users(UserID,UserName,Account,DepartmentID,UserStatus) Values (5,'钱七','',2,1)
 Insert Into HR_ChangeDetail(UserID,DepartmentID,ChangeDate) Values (3,2,'2026-06-01')
 Insert Into System_ParamValue(ParamTypeID,ParamValueID,ParamValue,ParamValueName) Values ('10052002',1,'1','部门异动前的发文不可见')
 Insert Into System_ParamValue(ParamTypeID,ParamValueID,ParamValue,ParamValueName) Values ('10052001',1,'1','通知')
