@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Configuration;
 using System.Data;
 using System.IO;
@@ -54,6 +55,18 @@ Insert Into System_ParamValue(ParamTypeID,ParamValueID,ParamValue,ParamValueName
             Type manager = typeof(ConfigurationManager);
             object client = Activator.CreateInstance(manager.Assembly.GetType("System.Configuration.ClientConfigurationSystem"), true);
             manager.GetMethod("ChangeConfigurationSystem", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new[] { client });
+        }
+
+        /// <summary>
+        /// 第一页 (100 行)，可只查未读 ("0") 或已读 ("1")
+        /// </summary>
+        public static Hashtable Page(string isRead)
+        {
+            Hashtable ht = new Hashtable();
+            ht.Add("@Page", "0");
+            ht.Add("@PageSize", "100");
+            if (isRead != null) ht.Add("@IsRead", isRead);
+            return ht;
         }
 
         public static void Execute(string sql)

@@ -34,13 +34,6 @@ namespace AdministrationLib.Tests
             return false;
         }
 
-        private static Hashtable Page()
-        {
-            Hashtable ht = new Hashtable();
-            ht.Add("@Page", "0");
-            ht.Add("@PageSize", "100");
-            return ht;
-        }
 
         [Fact]
         public void Send_ReachesRecipientWithReminderAndAttachments_AndHitsCancelsReminder()
@@ -77,9 +70,9 @@ namespace AdministrationLib.Tests
             Assert.Equal(2, Database.Scalar("Select Count(*) From System_TimeMessage Where TypeID=10052010 And WorkID=" + id));
             Assert.True(Has(new Document.Document().queryMyReceive((string)null), id));
             Database.SignIn(3);
-            Assert.True(Has(new Document.Document().queryMyReceive(Page()), id));
+            Assert.True(Has(new Document.Document().queryMyReceive(Database.Page(null)), id));
             Database.SignIn(2);
-            Assert.False(Has(new Document.Document().queryMyReceive(Page()), id));
+            Assert.False(Has(new Document.Document().queryMyReceive(Database.Page(null)), id));
         }
 
         [Fact]
@@ -92,9 +85,9 @@ namespace AdministrationLib.Tests
             Assert.Equal(1, new Document.Document().Edit(ht, "3", "", "", "", id).Code);
             Assert.Equal("已改发文", Database.Query("Select Title From Office_Document Where ID=" + id).Rows[0][0]);
             Database.SignIn(3);
-            Assert.True(Has(new Document.Document().queryMyReceive(Page()), id));
+            Assert.True(Has(new Document.Document().queryMyReceive(Database.Page(null)), id));
             Database.SignIn(2);
-            Assert.False(Has(new Document.Document().queryMyReceive(Page()), id));
+            Assert.False(Has(new Document.Document().queryMyReceive(Database.Page(null)), id));
 
             Database.SignIn(1);
             ht = new Hashtable();
@@ -102,9 +95,9 @@ namespace AdministrationLib.Tests
             ht.Add("Status", "1");
             new Document.Document().Edit(ht, "2", "", "", "", "", "", id);
             Database.SignIn(2);
-            Assert.True(Has(new Document.Document().queryMyReceive(Page()), id));
+            Assert.True(Has(new Document.Document().queryMyReceive(Database.Page(null)), id));
             Database.SignIn(3);
-            Assert.False(Has(new Document.Document().queryMyReceive(Page()), id));
+            Assert.False(Has(new Document.Document().queryMyReceive(Database.Page(null)), id));
         }
 
         [Fact]
@@ -117,7 +110,7 @@ namespace AdministrationLib.Tests
             home.Add("@Num", "5");
             Assert.True(Has(new Document.Document().HomeMyReceive(null, 5), id));
             Assert.True(Has(new Document.Document().HomeMyReceive(home), id));
-            DataTable page = new Document.Document().queryMyReceive(Page());
+            DataTable page = new Document.Document().queryMyReceive(Database.Page(null));
             Assert.True(Has(page, id));
             Assert.Equal("张三", page.Select("ID=" + id)[0]["SendUserName"]);
         }
@@ -127,12 +120,12 @@ namespace AdministrationLib.Tests
         {
             Database.SignIn(1);
             long id = Send("已发发文", "2", "");
-            Assert.True(Has(new Document.Document().Send(Page()), id));
+            Assert.True(Has(new Document.Document().Send(Database.Page(null)), id));
             DataTable all = new Document.Document().query(" And A.ID=" + id);
             Assert.Equal(1, all.Rows.Count);
             Assert.Equal(0L, all.Rows[0]["ReadNum"]);
             Database.SignIn(2);
-            Assert.False(Has(new Document.Document().Send(Page()), id));
+            Assert.False(Has(new Document.Document().Send(Database.Page(null)), id));
         }
 
         [Fact]
@@ -142,8 +135,7 @@ namespace AdministrationLib.Tests
             Send("未读一", "2", "");
             Send("未读二", "", "1");
             Database.SignIn(2);
-            Hashtable unread = Page();
-            unread.Add("@IsRead", "0");
+            Hashtable unread = Database.Page("0");
             Assert.True(new Document.Document().queryMyReceive(unread).Rows.Count >= 2);
             Assert.Equal(FuncReturnCode.Succeed, new Document.Document().ReadAll().Code);
             Assert.Equal(0, new Document.Document().queryMyReceive(unread).Rows.Count);
@@ -185,7 +177,7 @@ namespace AdministrationLib.Tests
             new Document.Document().Send(Doc("调入后", "2026-07-01"), "", "2", "", "", out after);
             Database.SignIn(3);
             DataTable list = new Document.Document().queryMyReceive((string)null);
-            DataTable page = new Document.Document().queryMyReceive(Page());
+            DataTable page = new Document.Document().queryMyReceive(Database.Page(null));
             Assert.True(Has(list, after) && Has(page, after));
             Assert.False(Has(list, before) || Has(page, before));
         }

@@ -33,14 +33,6 @@ namespace AdministrationLib.Tests
             return users;
         }
 
-        private static Hashtable Page(string isRead)
-        {
-            Hashtable ht = new Hashtable();
-            ht.Add("@Page", "0");
-            ht.Add("@PageSize", "100");
-            if (isRead != null) ht.Add("@IsRead", isRead);
-            return ht;
-        }
 
         [Fact]
         public void SendToZero_ReachesEveryActiveUserWithAnAccount_WithReminders()
@@ -98,12 +90,12 @@ namespace AdministrationLib.Tests
         {
             Database.SignIn(1);
             long id = Send("列表邮件", "2", "", "0");
-            Assert.True(DocumentTests.Has(new Mail.Mail().SendSearch(Page(null)), id));
+            Assert.True(DocumentTests.Has(new Mail.Mail().SendSearch(Database.Page(null)), id));
             Assert.Equal("张三", new Mail.Mail().GetMail(id).Rows[0]["SendUserName"]);
             Database.SignIn(2);
             Hashtable home = new Hashtable();
             home.Add("@Num", "3");
-            Assert.True(DocumentTests.Has(new Mail.Mail().Query(Page(null)), id));
+            Assert.True(DocumentTests.Has(new Mail.Mail().Query(Database.Page(null)), id));
             Assert.True(DocumentTests.Has(new Mail.Mail().HomeMyReceive(home), id));
             Assert.Equal(0, new Mail.Mail().GetMail(id).Rows.Count);
         }
@@ -137,9 +129,9 @@ namespace AdministrationLib.Tests
             Send("未读一", "3", "", "0");
             long all = Send("未读全员", "0", "", "0");
             Database.SignIn(3);
-            Assert.True(new Mail.Mail().Query(Page("0")).Rows.Count >= 2);
+            Assert.True(new Mail.Mail().Query(Database.Page("0")).Rows.Count >= 2);
             Assert.Equal(100, new Mail.Mail().ReadAll().Code);
-            Assert.Equal(0, new Mail.Mail().Query(Page("0")).Rows.Count);
+            Assert.Equal(0, new Mail.Mail().Query(Database.Page("0")).Rows.Count);
 
             Database.SignIn(5);
             Assert.True(new Mail.Mail().NewUserReadAll().Code >= 1);
@@ -180,11 +172,11 @@ namespace AdministrationLib.Tests
             Hashtable ht = new Hashtable();
             ht.Add("@ID", sent.ToString());
             new Mail.Mail().Del(ht);
-            Assert.False(DocumentTests.Has(new Mail.Mail().Query(Page(null)), sent));
+            Assert.False(DocumentTests.Has(new Mail.Mail().Query(Database.Page(null)), sent));
             Database.SignIn(1);
             ht["@ID"] = sent + "," + draftId;
             new Mail.Mail().Del(ht);
-            DataTable list = new Mail.Mail().SendSearch(Page(null));
+            DataTable list = new Mail.Mail().SendSearch(Database.Page(null));
             Assert.False(DocumentTests.Has(list, sent) || DocumentTests.Has(list, draftId));
             Assert.Equal(1, Database.Scalar("Select Count(*) From Office_Mail Where ID=" + sent));
             Assert.Equal(0, Database.Scalar("Select Count(*) From Office_Mail Where ID=" + draftId));

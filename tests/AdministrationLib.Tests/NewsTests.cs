@@ -22,14 +22,6 @@ namespace AdministrationLib.Tests
             return false;
         }
 
-        private static Hashtable Page(string isRead)
-        {
-            Hashtable ht = new Hashtable();
-            ht.Add("@Page", 0);
-            ht.Add("@PageSize", "100");
-            if (isRead != null) ht.Add("@IsRead", isRead);
-            return ht;
-        }
 
         [Fact]
         public void QueryAndView_FollowWhoMaySeeTheResource()
@@ -39,7 +31,7 @@ namespace AdministrationLib.Tests
             long forOffice = Resource(503, "2020-01-01", 10);
             Database.Execute("Insert Into Office_RelateUser(RID,TableName,RelateID,TypeID,CID) Values (0,'WEB_Resource',502,1,3) Insert Into Office_RelateUser(RID,TableName,RelateID,TypeID,CID) Values (0,'WEB_Resource',503,2,1)");
             Database.SignIn(2);
-            DataTable list = new Resource().Query(Page(null));
+            DataTable list = new Resource().Query(Database.Page(null));
             Assert.True(HasResource(list, 501) && HasResource(list, 503));
             Assert.False(HasResource(list, 502));
             Assert.Equal("张三", list.Select("ResourceID=501")[0]["CreateUserName"]);
@@ -59,10 +51,10 @@ namespace AdministrationLib.Tests
         {
             Resource(511, "2026-01-01", 0);
             Database.SignIn(3);
-            Assert.True(new Resource().Query(Page("0")).Rows.Count >= 1);
+            Assert.True(new Resource().Query(Database.Page("0")).Rows.Count >= 1);
             Assert.Equal(FuncReturnCode.Succeed, new Resource().ReadAll().Code);
-            Assert.Equal(0, new Resource().Query(Page("0")).Rows.Count);
-            Assert.Equal(1L, new Resource().Query(Page(null)).Select("ResourceID=511")[0]["ReadCount"]);
+            Assert.Equal(0, new Resource().Query(Database.Page("0")).Rows.Count);
+            Assert.Equal(1L, new Resource().Query(Database.Page(null)).Select("ResourceID=511")[0]["ReadCount"]);
         }
 
         [Fact]
