@@ -162,7 +162,7 @@ namespace SqlServerStandIn
             if (f is VariableReference)
             {
                 string name = ((VariableReference)f).Name.ToLowerInvariant();
-                scope.KindOf(name);
+                scope.KindOf(name); // 未声明的变量报错
                 Used.Add(name);
                 return name;
             }

@@ -114,12 +114,6 @@ namespace SqlServerStandIn
                     return TSqlFunctions.Real;
                 case DbType.DateTime: case DbType.Date: case DbType.DateTime2:
                     return TSqlFunctions.Date;
-                case DbType.Object:
-                    object v = p.Value;
-                    if (v is long || v is int || v is short || v is byte || v is bool) return TSqlFunctions.Int;
-                    if (v is double || v is decimal || v is float) return TSqlFunctions.Real;
-                    if (v is DateTime) return TSqlFunctions.Date;
-                    return TSqlFunctions.Text;
                 default:
                     return TSqlFunctions.Text;
             }
