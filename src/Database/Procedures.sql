@@ -287,22 +287,29 @@ BEGIN
         Exec Office_Document_ToMessage @DocumentID, @UserID
 END
 GO
--- 13. 发文提醒 (TypeID 10052010)：接收的用户、部门及岗位的用户
+-- 13. 发文提醒 (TypeID 10052010)：与接收列表同一规则，用户；无岗位时部门；无部门时岗位；两者都有时所选部门中所选岗位的用户
 CREATE PROCEDURE Office_Document_ToMessage
     @ID bigint,
     @UserID bigint
 AS
 BEGIN
     SET NOCOUNT ON
-    Declare @Title nvarchar(500),@Count int
+    Declare @Title nvarchar(500),@Count int,@DeptNum int,@PostNum int
     Select @Title=Title From Office_Document WITH(NOLOCK) Where ID=@ID
+    Select @DeptNum=Count(*) From Office_RelateUser WITH(NOLOCK) Where RelateID=@ID And TableName IN ('Office_Document_C','Office_Document_M') And TypeID=2
+    Select @PostNum=Count(*) From Office_RelateUser WITH(NOLOCK) Where RelateID=@ID And TableName IN ('Office_Document_C','Office_Document_M') And TypeID=3
     Insert Into System_TimeMessage (ToUserID,SendUserID,[Content],Location,TypeID,WorkID,BusinessDateTime)
     Select U.UserID,@UserID,'您有新的发文《'+IsNull(@Title,'')+'》请及时查看','',10052010,@ID,GetDate()
     From System_Users U WITH(NOLOCK)
     Where Exists(
             Select 1 From Office_RelateUser R WITH(NOLOCK)
             Where R.RelateID=@ID And R.TableName IN ('Office_Document_C','Office_Document_M')
-                And ((R.TypeID=1 And R.CID=U.UserID) Or (R.TypeID=2 And R.CID=U.DepartmentID) Or (R.TypeID=3 And R.CID=U.Post))
+                And ((R.TypeID=1 And R.CID=U.UserID)
+                    Or (R.TypeID=2 And R.CID=U.DepartmentID And @PostNum=0)
+                    Or (R.TypeID=3 And R.CID=IsNull(U.Post,'0') And @DeptNum=0)
+                    Or (R.TypeID=3 And R.CID=IsNull(U.Post,'0') And Exists(
+                        Select 1 From Office_RelateUser D WITH(NOLOCK)
+                        Where D.RelateID=@ID And D.TableName IN ('Office_Document_C','Office_Document_M') And D.TypeID=2 And D.CID=U.DepartmentID)))
         )
         And Not Exists(Select 1 From System_TimeMessage T WITH(NOLOCK) Where T.TypeID=10052010 And T.WorkID=@ID And T.ToUserID=U.UserID And IsNull(T.IsRead,0)=0)
     Set @Count=@@ROWCOUNT

@@ -73,6 +73,12 @@ namespace AdministrationLib.Tests
             Assert.True(Has(new Document.Document().queryMyReceive(Database.Page(null)), id));
             Database.SignIn(2);
             Assert.False(Has(new Document.Document().queryMyReceive(Database.Page(null)), id));
+
+            Database.SignIn(1);
+            new Document.Document().Send(Doc("部门岗位发文", DateTime.Now.ToString("yyyy-MM-dd")), "", "1", "7", "3", "", "", out id);
+            DataTable reminded = Database.Query("Select ToUserID From System_TimeMessage Where TypeID=10052010 And WorkID=" + id + " Order By ToUserID");
+            Assert.Equal(2, reminded.Rows.Count);
+            Assert.Equal(new object[] { 1L, 3L }, new[] { reminded.Rows[0][0], reminded.Rows[1][0] });
         }
 
         [Fact]
@@ -90,10 +96,7 @@ namespace AdministrationLib.Tests
             Assert.False(Has(new Document.Document().queryMyReceive(Database.Page(null)), id));
 
             Database.SignIn(1);
-            ht = new Hashtable();
-            ht.Add("TimeMsg", "0");
-            ht.Add("Status", "1");
-            new Document.Document().Edit(ht, "2", "", "", "", "", "", id);
+            Assert.Equal(1, new Document.Document().Edit(new Hashtable(), "2", "", "", "", "", "", id).Code);
             Database.SignIn(2);
             Assert.True(Has(new Document.Document().queryMyReceive(Database.Page(null)), id));
             Database.SignIn(3);
@@ -126,6 +129,12 @@ namespace AdministrationLib.Tests
             Assert.Equal(0L, all.Rows[0]["ReadNum"]);
             Database.SignIn(2);
             Assert.False(Has(new Document.Document().Send(Database.Page(null)), id));
+            int comment = new Comment().add("Office_Document", id, "一");
+            new Comment().add("Office_Document", id, "二");
+            Database.SignIn(1);
+            Assert.Equal(2L, new Document.Document().query(" And A.ID=" + id).Rows[0]["NotCommentReadNum"]);
+            new ReadLog().add("Office_Comment", comment.ToString());
+            Assert.Equal(1L, new Document.Document().query(" And A.ID=" + id).Rows[0]["NotCommentReadNum"]);
         }
 
         [Fact]

@@ -63,6 +63,8 @@ namespace AdministrationLib.Tests
             ht.Add("Name", "再改");
             Assert.Equal(1, new Group().Save(ht, id.ToString()).Code);
             Assert.Equal("再改", Database.Query("Select Name From System_Group Where ID=" + id).Rows[0][0]);
+            Assert.Equal(0, new Group().Save(new Hashtable(), id.ToString()).Code);
+            Assert.Equal("再改", Database.Query("Select Name From System_Group Where ID=" + id).Rows[0][0]);
             new Group().SaveGroup(id, "2", "");
             Database.SignIn(2);
             Assert.Equal(0, new Group().Delete(id.ToString()));

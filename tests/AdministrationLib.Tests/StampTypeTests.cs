@@ -51,23 +51,31 @@ namespace AdministrationLib.Tests
         [Fact]
         public void TreeQueries_FindASubtreeReportSetAndOrder()
         {
-            int root = Add("树根", "");
-            int other = Add("另根", "");
-            int child = Add("树枝", root.ToString());
-            int leaf = Add("树叶", child.ToString());
-            Database.Execute("Update Administration_StampType Set AncestorID='9|',ReportID='R' Where StampTypeID IN(" + root + "," + other + ")"
-                + " Update Administration_StampType Set AncestorID='9|" + root + "|' Where StampTypeID=" + child
-                + " Update Administration_StampType Set AncestorID='9|" + root + "|" + child + "|' Where StampTypeID=" + leaf);
+            StampTypeSet set = new StampTypeSet();
+            int root = set.add("树根", "", "", "9", "");
+            int other = set.add("另根", "", "", "9", "");
+            int child = set.add("树枝", "", root.ToString(), "5", "");
+            int leaf = set.add("树叶", "", child.ToString(), "1", "");
+            Database.Execute("Update Administration_StampType Set ReportID='R' Where StampTypeID IN(" + root + "," + other + ")");
             DataTable tree = new StampTypeSet().findA(root.ToString());
             Assert.Equal(3, tree.Rows.Count);
             Assert.Equal(2L, tree.Select("StampTypeName='树叶'")[0]["LayerID"]);
             Assert.Equal(root.ToString(), tree.Select("StampTypeName='树枝'")[0]["FatherID"]);
             Assert.Equal((long)root, new StampTypeSet().GetReportSet(leaf).Rows[0]["StampTypeID"]);
 
-            List<string> order = new List<string>();
+            List<long> mine = new List<long> { root, other, child, leaf };
+            List<string> seen = new List<string>();
             foreach (DataRow row in new StampTypeSet().queryAll().Rows)
-                if (row["AncestorID"].ToString().StartsWith("9|")) order.Add(row["StampTypeName"].ToString());
-            Assert.Equal(new[] { "树根", "树枝", "树叶", "另根" }, order.ToArray());
+            {
+                if (!mine.Contains((long)row["StampTypeID"])) continue;
+                Assert.True(row["FatherID"].ToString() == "" || seen.Contains(row["FatherID"].ToString()), row["StampTypeName"] + " 在其父节点之前");
+                seen.Add(row["StampTypeID"].ToString());
+            }
+            Assert.Equal(4, seen.Count);
+            string path = " And A.StampTypeID=" + leaf;
+            Assert.Equal("树根/树枝/树叶", set.Query(path).Rows[0]["AncestorName"]);
+            set.update("新枝", "", "5", child);
+            Assert.Equal("树根/新枝/树叶", set.Query(path).Rows[0]["AncestorName"]);
             Assert.Equal(Database.Scalar("Select Count(*) From Administration_StampType"), new StampTypeSet().queryAll("").Rows.Count);
         }
 

@@ -285,6 +285,7 @@ And IsNull(A.Status,0) Not IN (0)
         public DataTable query(string Condition)
         {
             string Sql = @"Declare @UserID bigint 
+Set @UserID=" + HttpContext.Current.Session["UserID"].ToString() + @"
  Select A.*,
 IsNull(R.ReadNum,0) as ReadNum, IsNull(DC.CommentNum,0) CommentNum, 
  IsNull(DCR.NotCommentReadNum,0) As NotCommentReadNum,U.UserName SendUserName,
@@ -490,7 +491,6 @@ Delete Office_RelateUser Where RID=@RID_M
                 }
 
 
-            sbSQL.Append("Update Office_Document Set ");
             IDictionaryEnumerator enumerator = ht.GetEnumerator();
             while (enumerator.MoveNext())
             {
@@ -506,6 +506,7 @@ Delete Office_RelateUser Where RID=@RID_M
             }
             if (!sbFiledNames.ToString().Equals(""))
             {
+                sbSQL.Append("Update Office_Document Set ");
                 sbSQL.Append(sbFiledNames.ToString().Substring(0, sbFiledNames.ToString().Length - 1) + @" 
  Where ID=" + ID + @" 
 ");
@@ -703,7 +704,6 @@ Insert Into Office_Document
 Declare @ID bigint,@RID_C bigint ,@RID_M bigint 
 Select @ID=ID,@RID_C=ChiefRelateUser,@RID_M=MinorRelateUser From Office_Document Where ID=" + ID.ToString() + @" 
 ");
-            sbSQL.Append("Update Office_Document Set ");
             IDictionaryEnumerator enumerator = ht.GetEnumerator();
             while (enumerator.MoveNext())
             {
@@ -719,6 +719,7 @@ Select @ID=ID,@RID_C=ChiefRelateUser,@RID_M=MinorRelateUser From Office_Document
             }
             if (!sbFiledNames.ToString().Equals(""))
             {
+                sbSQL.Append("Update Office_Document Set ");
                 sbSQL.Append(sbFiledNames.ToString().Substring(0, sbFiledNames.ToString().Length - 1) + @" 
  Where ID=" + ID + @" 
 ");

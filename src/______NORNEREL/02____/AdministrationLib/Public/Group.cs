@@ -111,7 +111,7 @@ namespace AdministrationLib.Public
         public ReturnCode Save(Hashtable ht, string ID)
         {
             StringBuilder sqlstr = new StringBuilder();
-            string SqlTrans = "Begin Transaction \nUpdate System_Group Set ";
+            string SqlTrans = "Begin Transaction \n";
             IDictionaryEnumerator ienum = ht.GetEnumerator();
             while (ienum.MoveNext())
             {
@@ -126,6 +126,7 @@ namespace AdministrationLib.Public
             ReturnCode rc;
             if (!sqlstr.ToString().Equals(""))
             {
+                SqlTrans += "Update System_Group Set ";
                 SqlTrans += sqlstr.ToString().Substring(0, sqlstr.ToString().Length - 1) + " \n Where ID=" + FormatIdList(ID) +
                     " \n";
             }

@@ -206,10 +206,19 @@ namespace AdministrationLib.Stamp
             string OrderID, string Flag)
         {
             int LayerID = this.getLayer(FatherID) + 1;
+            string AncestorID = "", AncestorName = StampTypeName;
+            DataTable father = this.Query(" And A.StampTypeID='" + EscapeSql(FatherID) + "'");
+            if (father.Rows.Count > 0)
+            {
+                AncestorID = PublicFuction.CNullToStr(father.Rows[0]["AncestorID"]) + father.Rows[0]["StampTypeID"] + "|";
+                AncestorName = PublicFuction.CNullToStr(father.Rows[0]["AncestorName"]) + "/" + StampTypeName;
+            }
             this.Parameters.addParameter("@StampTypeName", StampTypeName);
             this.Parameters.addParameter("@Remark", Remark);
             this.Parameters.addParameter("@FatherID", FatherID);
             this.Parameters.addParameter("@LayerID", LayerID.ToString());
+            this.Parameters.addParameter("@AncestorID", AncestorID);
+            this.Parameters.addParameter("@AncestorName", AncestorName);
             this.Parameters.addParameter("@OrderID", OrderID);
             this.Parameters.addParameter("@Flag", "00000000");
             return this.submit(OperatorType.Insert);
@@ -257,6 +266,14 @@ namespace AdministrationLib.Stamp
         public int update(string StampTypeName, string Remark,
             string OrderID, long id)
         {
+            //节点及其子辈节点的全称随名称更新
+            string sql = "Declare @Old nvarchar(1000),@New nvarchar(1000),@AncestorID varchar(250) \n" +
+                "Select @Old=A.AncestorName,@AncestorID=A.AncestorID+CONVERT(VARCHAR(20),A.StampTypeID)+'|', \n" +
+                "\t@New=ISNULL(F.AncestorName+'/','')+'" + EscapeSql(StampTypeName) + "' \n" +
+                "From " + TableName + " A Left Join " + TableName + " F On F.StampTypeID=A.FatherID Where A.StampTypeID=" + id + " \n" +
+                "Update " + TableName + " Set AncestorName=Replace('|'+AncestorName,'|'+@Old,@New) \n" +
+                "Where StampTypeID=" + id + " Or AncestorID Like @AncestorID+'%' ";
+            DataSource.Execute(sql, null);
             this.Parameters.addParameter("@StampTypeName", StampTypeName);
             this.Parameters.addParameter("@OrderID", OrderID);
             this.Parameters.addParameter("@Remark", Remark);
