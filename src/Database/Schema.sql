@@ -202,6 +202,13 @@ CREATE TABLE System_File (
     CreateUserID bigint
 )
 GO
+-- 已发出的最大附件组编号 (一行)
+CREATE TABLE System_FileNo (
+    FileID bigint
+)
+GO
+INSERT INTO System_FileNo (FileID) VALUES (0)
+GO
 CREATE TABLE System_Group (
     ID bigint IDENTITY(1,1) PRIMARY KEY,
     Name nvarchar(200),

@@ -453,7 +453,7 @@ Insert Into Office_Mail
                 {
                     if (htEnum.Value.ToString().Equals("NULL"))
                         tSql2.Append("NULL,");
-                    else if (htEnum.Value.ToString().IndexOf("()") > 0 && htEnum.Value.ToString().Length < 20)
+                    else if (htEnum.Value.ToString().Equals("GetDate()", StringComparison.OrdinalIgnoreCase))
                     {
                         tSql2.Append(htEnum.Value.ToString() + ",");
                     }
@@ -613,7 +613,7 @@ Update Office_Mail Set ");
                 tSql1.Append("\n [" + htEnum.Key.ToString() + "]=");
                 if (!htEnum.Value.ToString().Trim().Equals(""))
                 {
-                    if (htEnum.Value.ToString().IndexOf("()") > 0 && htEnum.Value.ToString().Length < 40)
+                    if (htEnum.Value.ToString().Equals("GetDate()", StringComparison.OrdinalIgnoreCase))
                         tSql1.Append(htEnum.Value.ToString() + ",");
                     else
                     {
@@ -772,8 +772,10 @@ Update Office_MailUser Set NewComment=Case When IsNull(@LastComment,0)<IsNull(@C
                 pl.addParameter("@UserID", System.Data.SqlDbType.BigInt, 0, HttpContext.Current.Session["UserID"].ToString());
                 oRc = COSystemLib.DataSource.RunProc("Office_Mail_Del", pl);
             }
-            catch
+            catch (Exception ex)
             {
+                oRc.Code = -102;
+                oRc.Summary = "操作失败，原因：" + ex.Message + "！";
             }
             return oRc;
         }

@@ -71,6 +71,7 @@ namespace AdministrationLib.Tests
             Database.SignIn(1);
             Assert.Equal(2, new Group().Delete(id.ToString()));
             Assert.Equal(0, Database.Scalar("Select Count(*) From System_Group Where ID=" + id));
+            Assert.Equal(new Group().add("新组", "System_Users", "0"), (int)Database.Scalar("Select Max(ID) From System_Group"));
         }
     }
 }

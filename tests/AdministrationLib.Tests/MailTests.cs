@@ -2,6 +2,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using AdministrationLib.Document;
+using COSystemLib.Ado;
 using COSystemLib.Base;
 using Xunit;
 
@@ -65,21 +66,23 @@ namespace AdministrationLib.Tests
             Assert.Equal(2, Database.Scalar("Select FileCount From Office_Mail Where ID=" + id));
             Assert.Equal(0, Database.Scalar("Select Count(*) From System_File Where FileID<=0"));
             Assert.Equal(2, Database.Scalar("Select LastType From Office_Mail Where ID=" + source));
+            Assert.NotEqual(new SystemFile().getFileId(), new SystemFile().getFileId());
         }
 
         [Fact]
         public void Edit_ReplacesTitleAndRecipients()
         {
             Database.SignIn(1);
-            long id = Send("待改邮件", "2", "", "0");
+            long id = Send("待改 Init() 邮件", "2", "", "0");
+            Assert.Equal("待改 Init() 邮件", new Mail.Mail().GetMail(id).Rows[0]["Title"]);
             Hashtable ht = new Hashtable();
-            ht.Add("Title", "已改邮件");
+            ht.Add("Title", "已改 Init() 邮件");
             ht.Add("MainUser", "3");
             ht.Add("MinorUser", "2");
             ht.Add("Status", "1");
             ht.Add("TimeMsg", "1");
             new Mail.Mail().Edit(ht, id);
-            Assert.Equal("已改邮件", new Mail.Mail().GetMail(id).Rows[0]["Title"]);
+            Assert.Equal("已改 Init() 邮件", new Mail.Mail().GetMail(id).Rows[0]["Title"]);
             Assert.Equal(new List<long> { 3 }, Users(new Mail.Mail().MailUser(id, 1)));
             Assert.Equal(new List<long> { 2 }, Users(new Mail.Mail().MailUser(id, 2)));
             Assert.Equal(2, Database.Scalar("Select Count(*) From System_TimeMessage Where TypeID=100522 And WorkID=" + id));

@@ -42,6 +42,11 @@ namespace AdministrationLib.Tests
             Assert.Equal(1, stamps.Add(replace).Code);
             Assert.Equal("2/3", State("合同章"));
             Assert.Equal(1L, Database.Query("Select State From WF_StampManage Where ID=" + oldId).Rows[0][0]);
+            Hashtable failed = Stamp("合同章", "1");
+            failed.Add("SourceId", stamps.CheckVal(failed)["ID"]);
+            failed.Add("Remark", "无此列");
+            Assert.Equal(FuncReturnCode.Error, stamps.Add(failed).Code);
+            Assert.Equal("2/3", State("合同章"));
             Assert.Equal("0", stamps.CheckVal(Stamp("合同章", "3"))["ID"]);
         }
 

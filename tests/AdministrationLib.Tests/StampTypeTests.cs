@@ -77,6 +77,8 @@ namespace AdministrationLib.Tests
             set.update("新枝", "", "5", child);
             Assert.Equal("树根/新枝/树叶", set.Query(path).Rows[0]["AncestorName"]);
             Assert.Equal(Database.Scalar("Select Count(*) From Administration_StampType"), new StampTypeSet().queryAll("").Rows.Count);
+            Database.Execute("Update Administration_StampType Set StyleID='红头''A' Where StampTypeID=" + leaf);
+            Assert.Equal("树叶", new StampTypeSet().queryAll("红头'A").Rows[0]["StampTypeName"]);
         }
 
         [Fact]

@@ -68,7 +68,7 @@ namespace AdministrationLib.Document
             pl.addParameter("@TableName", SqlDbType.NVarChar, 0, (object)TableName ?? string.Empty);
             pl.addParameter("@Content", SqlDbType.NVarChar, 0, (object)Content ?? string.Empty);
             ReturnCode rc = DataSource.QueryDataSet(sqlStatement, pl, objDataSet);
-            ReplyID = PublicFuction.CNullToInt64(objDataSet.Tables[0].Rows[0][0]);
+            ReplyID = objDataSet.Tables.Count > 0 ? PublicFuction.CNullToInt64(objDataSet.Tables[0].Rows[0][0]) : 0;
             return rc;
         }
         public ReturnCode DeleteReply(long ReplyID)
@@ -112,7 +112,7 @@ namespace AdministrationLib.Document
         public int Update(long ID, string Content, string UserID)
         {
             Parameters.addParameter("@Content", Content);
-            Parameters.addParameter("@CreateUserID", HttpContext.Current.Session["UserID"].ToString());  //发文者
+            Parameters.addParameter("@CreateUserID", UserID);  //发文者
             Parameters.addParameter("@CreateDate", System.DateTime.Now.ToString());
             Parameters.addConditions("AND", "ID=" + ID.ToString());
             return submit(OperatorType.Update, LoggerType.Insert);

@@ -67,6 +67,7 @@ Select ResourceID As RelateID From  WEB_Resource A  WITH(NOLOCK)
 Left Join Office_RelateUser B WITH(NOLOCK)  ON  B.TableName='WEB_Resource' And A.ResourceID=B.RelateID 
  Where B.ID Is Null And A.ID=@ID )
  And  A.ID =@ID 
+If @@ROWCOUNT>0 
 Update WEB_Resource Set Hits=IsNull(Hits,0)+1 Where ID=@ID 
 ";
             DataTable dt = new DataTable();

@@ -311,7 +311,6 @@ namespace AdministrationLib.Public
         /// </returns>
         public int add(string GroupName, string TableName, string IsPublic)
         {
-            long id = getMaxBusinessId() + 1;
             Parameters.addParameter("@Name", GroupName);
             Parameters.addParameter("@TableName", TableName);
             Parameters.addParameter("@IsPublic", IsPublic);
@@ -320,7 +319,7 @@ namespace AdministrationLib.Public
             int returnvalue = submit(OperatorType.Insert, LoggerType.Log); //调用submit方法执行insert操作
             if (returnvalue > 0)
             {
-                return PublicFuction.CNullToInt(id);
+                return returnvalue;
             }
             else
             {

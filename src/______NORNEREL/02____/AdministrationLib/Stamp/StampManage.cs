@@ -120,7 +120,7 @@ namespace AdministrationLib.Stamp
             string sql = "Insert into WF_StampManage (" + ColumnNames.ToString().Substring(0, ColumnNames.ToString().Length - 1) + ") "
                                + "Values(" + ColumnValues.ToString().Substring(0, ColumnValues.ToString().Length - 1) + ")";
             rc = DataSource.Execute(sql, null);
-            if (IDList.Count>0)
+            if (rc.Code > 0 && IDList.Count>0)
             {
                 UpdateState(1, IDList);
             }

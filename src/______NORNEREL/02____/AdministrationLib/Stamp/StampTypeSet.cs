@@ -121,13 +121,15 @@ namespace AdministrationLib.Stamp
         public DataTable queryAll(string StyleCatalog)
         {
             string sql = " SELECT * FROM " + TableName + " \n";
+            ParameterList pl = new ParameterList();
             if (StyleCatalog != null && !StyleCatalog.Equals(""))
             {
-                sql += " Where StyleID IN('" + StyleCatalog.Trim() + "') \n";
+                sql += " Where StyleID IN(@StyleID) \n";
+                pl.addParameter("@StyleID", StyleCatalog.Trim());
             }
             sql += " ORDER BY LayerID,OrderID";
             DataTable dataTable = new DataTable();
-            DataSource.Query(sql, null, dataTable);
+            DataSource.Query(sql, pl, dataTable);
             return dataTable;
         }
 
@@ -220,7 +222,7 @@ namespace AdministrationLib.Stamp
             this.Parameters.addParameter("@AncestorID", AncestorID);
             this.Parameters.addParameter("@AncestorName", AncestorName);
             this.Parameters.addParameter("@OrderID", OrderID);
-            this.Parameters.addParameter("@Flag", "00000000");
+            this.Parameters.addParameter("@Flag", string.IsNullOrEmpty(Flag) ? "00000000" : Flag);
             return this.submit(OperatorType.Insert);
         }
 
