@@ -37,7 +37,7 @@ And TypeID='10052010' And WorkID=" + ID + @" And (IsNull(IsWake,0)=0 Or IsNull(I
         public ReturnCode ReadAll()
         {
             ReturnCode rturn = new ReturnCode();
-            rturn.Code = 100;
+            rturn.Code = FuncReturnCode.Succeed;
             Hashtable ht = new Hashtable();
             ht.Add("@PageSize", "9999999");
             ht.Add("@Page", 0);
@@ -55,7 +55,7 @@ And TypeID='10052010' And WorkID=" + ID + @" And (IsNull(IsWake,0)=0 Or IsNull(I
                         long RID_read = _log.add("Office_Document", ID.ToString());
                         if (RID_read < 0)
                         {
-                            rturn.Code = -101;
+                            rturn.Code = FuncReturnCode.Exception;
                             rturn.Summary = "操作失败，执行脚本出错！";
                             break;
                         }
@@ -64,7 +64,7 @@ And TypeID='10052010' And WorkID=" + ID + @" And (IsNull(IsWake,0)=0 Or IsNull(I
             }
             catch (Exception ex)
             {
-                rturn.Code = -102;
+                rturn.Code = FuncReturnCode.Error;
                 rturn.Summary = "操作失败，原因：" + ex.Message + "！";
             }
             return rturn;

@@ -251,7 +251,7 @@ END
         public ReturnCode ReadAll()
         {
             COSystemLib.Base.ReturnCode oRc = new ReturnCode();
-            oRc.Code = 100;
+            oRc.Code = FuncReturnCode.Succeed;
             Hashtable ht = new Hashtable();
             ht.Add("@PageSize", "9999999");
             ht.Add("@Page", 0);
@@ -268,7 +268,7 @@ END
                         DataTable oT2 = new Mail().Read(ID);
                         if (oT2 == null || oT2.Rows.Count == 0)
                         {
-                            oRc.Code = -101;
+                            oRc.Code = FuncReturnCode.Exception;
                             oRc.Summary = "操作失败，邮件不存在或已删除！";
                             break;
                         }
@@ -278,7 +278,7 @@ END
             }
             catch (Exception ex)
             {
-                oRc.Code = -102;
+                oRc.Code = FuncReturnCode.Error;
                 oRc.Summary = "操作失败，原因：" + ex.Message + "！";
             }
             return oRc;
@@ -774,7 +774,7 @@ Update Office_MailUser Set NewComment=Case When IsNull(@LastComment,0)<IsNull(@C
             }
             catch (Exception ex)
             {
-                oRc.Code = -102;
+                oRc.Code = FuncReturnCode.Error;
                 oRc.Summary = "操作失败，原因：" + ex.Message + "！";
             }
             return oRc;
