@@ -36,8 +36,8 @@ And TypeID='10052010' And WorkID=" + ID + @" And (IsNull(IsWake,0)=0 Or IsNull(I
 
         public ReturnCode ReadAll()
         {
-            ReturnCode rturn = new ReturnCode();
-            rturn.Code = FuncReturnCode.Succeed;
+            ReturnCode rCode = new ReturnCode();
+            rCode.Code = FuncReturnCode.Succeed;
             Hashtable ht = new Hashtable();
             ht.Add("@PageSize", "9999999");
             ht.Add("@Page", 0);
@@ -51,12 +51,11 @@ And TypeID='10052010' And WorkID=" + ID + @" And (IsNull(IsWake,0)=0 Or IsNull(I
                     {
                         DataRow dr = dt.Rows[i];
                         long ID = PublicFuction.CNullToInt64(dr["ID"].ToString());
-                        ReadLog _log = new ReadLog();
-                        long RID_read = _log.add("Office_Document", ID.ToString());
-                        if (RID_read < 0)
+                        long ReturnID = new ReadLog().add("Office_Document", ID.ToString());
+                        if (ReturnID < 0)
                         {
-                            rturn.Code = FuncReturnCode.Exception;
-                            rturn.Summary = "操作失败，执行脚本出错！";
+                            rCode.Code = FuncReturnCode.Exception;
+                            rCode.Summary = "操作失败，执行脚本出错！";
                             break;
                         }
                     }
@@ -64,10 +63,10 @@ And TypeID='10052010' And WorkID=" + ID + @" And (IsNull(IsWake,0)=0 Or IsNull(I
             }
             catch (Exception ex)
             {
-                rturn.Code = FuncReturnCode.Error;
-                rturn.Summary = "操作失败，原因：" + ex.Message + "！";
+                rCode.Code = FuncReturnCode.Error;
+                rCode.Summary = "操作失败，原因：" + ex.Message + "！";
             }
-            return rturn;
+            return rCode;
         }
 
         public void SetFileNum(long FileID)

@@ -54,8 +54,8 @@ namespace AdministrationLib.Stamp
                 }
             }
             else
-            {  long sghtId = PublicFuction.CNullToInt64(ht["SourceId"]);
-               if (sghtId == long.Parse(retHt["ID"].ToString()) || retHt["ID"].ToString().Equals("0"))
+            {  long sourceStampId = PublicFuction.CNullToInt64(ht["SourceId"]);
+               if (sourceStampId == long.Parse(retHt["ID"].ToString()) || retHt["ID"].ToString().Equals("0"))
                {
                    rc = InsertStamp(ColumnNames, ColumnValues,IDlist);
                }

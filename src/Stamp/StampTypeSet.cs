@@ -204,7 +204,7 @@ namespace AdministrationLib.Stamp
         /// <summary>
         /// 新增印章类别
         /// </summary>
-        public int @add(string StampTypeName, string Remark, string FatherID,
+        public int add(string StampTypeName, string Remark, string FatherID,
             string OrderID, string Flag)
         {
             int LayerID = this.getLayer(FatherID) + 1;
