@@ -65,8 +65,8 @@ namespace AdministrationLib.Document
             sqlStatement += " select @@IDENTITY \n";
             sqlStatement += " update Office_Comment WITH(ROWLOCK) set ReplyCount=ISNULL(ReplyCount,0)+1 where ID=" + CommentID + " \n";
             ParameterList pl = new ParameterList();
-            pl.addParameter("@TableName", SqlDbType.NVarChar, 0, (object)TableName ?? string.Empty);
-            pl.addParameter("@Content", SqlDbType.NVarChar, 0, (object)Content ?? string.Empty);
+            pl.addParameter("@TableName", SqlDbType.NVarChar, 0, TableName ?? string.Empty);
+            pl.addParameter("@Content", SqlDbType.NVarChar, 0, Content ?? string.Empty);
             ReturnCode rc = DataSource.QueryDataSet(sqlStatement, pl, objDataSet);
             ReplyID = objDataSet.Tables.Count > 0 ? PublicFuction.CNullToInt64(objDataSet.Tables[0].Rows[0][0]) : 0;
             return rc;

@@ -600,7 +600,7 @@ Delete Office_UserDelete Where TableName='Office_Document' And CID=@ID
             if (MinorRelateUserName != null) this.Parameters.addParameter("@MinorRelateUserName", MinorRelateUserName);
             if (SendOrg != null) this.Parameters.addParameter("@SendOrg", SendOrg);
             if (SendDate != null) this.Parameters.addParameter("@SendDate", SendDate);
-            if (ValidData != null && !ValidData.Equals("")) this.Parameters.addParameter("@ValidData", ValidData); else this.Parameters.addParameter("@ValidData", (string)null);
+            if (ValidData != null && !ValidData.Equals("")) this.Parameters.addParameter("@ValidData", ValidData); else this.Parameters.addParameter("@ValidData", null);
             if (Status != null) this.Parameters.addParameter("@Status", Status);
 
             this.Parameters.addConditions("AND", "Id=" + PublicFuction.CNullToInt64(Id));
@@ -614,12 +614,6 @@ Delete Office_UserDelete Where TableName='Office_Document' And CID=@ID
             ID = 0;
             ht.Add("CreateUserID", HttpContext.Current.Session["UserID"].ToString());
             ht.Add("CreateDate", System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
-            string[] sCU = (Cuserid == null ? "" : Cuserid.Replace("'", "")).Split(',');
-            string[] sCD = (Cdepartmentid == null ? "" : Cdepartmentid.Replace("'", "")).Split(',');
-            string[] sMU = (Muserid == null ? "" : Muserid.Replace("'", "")).Split(',');
-            string[] sMD = (Mdepartmentid == null ? "" : Mdepartmentid.Replace("'", "")).Split(',');
-            string[] sCP = (Cpostid == null ? "" : Cpostid.Replace("'", "")).Split(',');
-            string[] sMP = (Mpostid == null ? "" : Mpostid.Replace("'", "")).Split(',');
             ReturnCode rCode = new ReturnCode();
             StringBuilder sbFiledNames = new StringBuilder();
             StringBuilder sbFiledValues = new StringBuilder();
@@ -689,12 +683,6 @@ Insert Into Office_Document
         {
             List<string> paras = new List<string>();
             paras.Add(KeyRule.GenKey(SystemCacheKey.PageDocuments));
-            string[] sCU = (Cuserid == null ? "" : Cuserid.Replace("'", "")).Split(',');
-            string[] sCD = (Cdepartmentid == null ? "" : Cdepartmentid.Replace("'", "")).Split(',');
-            string[] sMU = (Muserid == null ? "" : Muserid.Replace("'", "")).Split(',');
-            string[] sMD = (Mdepartmentid == null ? "" : Mdepartmentid.Replace("'", "")).Split(',');
-            string[] sCP = (Cpostid == null ? "" : Cpostid.Replace("'", "")).Split(',');
-            string[] sMP = (Mpostid == null ? "" : Mpostid.Replace("'", "")).Split(',');
             ReturnCode rCode = new ReturnCode();
             StringBuilder sbFiledNames = new StringBuilder();
             StringBuilder sbSQL = new StringBuilder();

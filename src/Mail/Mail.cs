@@ -511,7 +511,7 @@ Insert Into Office_Mail
                 pl.addParameter("@TimeMsg", System.Data.SqlDbType.BigInt, 0, TimeMsg);
                 pl.addParameter("@Status", System.Data.SqlDbType.BigInt, 0, Status);
                 pl.addParameter("@UserID", System.Data.SqlDbType.BigInt, 0, COSystemLib.Ado.SystemUsers.UserID);
-                pl.addParameter("@Title", System.Data.SqlDbType.VarChar, -1, Title != null ? PublicFuction.CStrToSqlStr(Title.ToString()) : string.Empty);
+                pl.addParameter("@Title", System.Data.SqlDbType.VarChar, -1, Title != null ? PublicFuction.CStrToSqlStr(Title) : string.Empty);
                 COSystemLib.DataSource.RunProcAsync("Office_Mail_Send_InsertUser", pl);
             }
         }

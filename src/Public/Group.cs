@@ -316,15 +316,7 @@ namespace AdministrationLib.Public
             Parameters.addParameter("@IsPublic", IsPublic);
             Parameters.addParameter("@CreateUserID", HttpContext.Current.Session["UserID"].ToString());
             Parameters.addParameter("@CreateDate", System.DateTime.Now.ToString("yyyy-MM-dd HH:mm"));
-            int returnvalue = submit(OperatorType.Insert, LoggerType.Log); //调用submit方法执行insert操作
-            if (returnvalue > 0)
-            {
-                return returnvalue;
-            }
-            else
-            {
-                return returnvalue;
-            }
+            return submit(OperatorType.Insert, LoggerType.Log); //调用submit方法执行insert操作
         }
 
         /// <summary>
